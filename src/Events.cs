@@ -500,7 +500,7 @@ namespace ChaosMoons
                 (t.name ?? "").ToLowerInvariant().Contains(k));
         }
 
-        static List<Vector3> LivingPlayerPositions()
+        internal static List<Vector3> LivingPlayerPositions()
         {
             var list = new List<Vector3>();
             var sor = StartOfRound.Instance;
