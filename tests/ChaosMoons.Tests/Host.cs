@@ -1,0 +1,41 @@
+/*
+ * Does the host's part for the tests, as the example does: a fresh stand-in world, a config file
+ * with the given lines, the plug-in registered in the chainloader and its GameObject created so
+ * Awake runs, then the game booted. Output printed by the stand-ins is captured for assertions.
+ */
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ChaosMoons.Tests
+{
+    internal static class Host
+    {
+        internal static StringWriter Out;
+
+        /// <summary>Loads the plug-in over a config file that holds the given "[Section]" and "Key = value" lines.</summary>
+        internal static string Load(params string[] config)
+        {
+            new Harmony(ChaosPlugin.GUID).UnpatchAll(ChaosPlugin.GUID);
+            Simulation.Reset();
+            Chainloader.PluginInfos.Clear();
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "chaosmoons-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Paths.ConfigPath);
+            string cfg = Path.Combine(Paths.ConfigPath, ChaosPlugin.GUID + ".cfg");
+            File.WriteAllLines(cfg, config);
+            Out = new StringWriter();
+            Console.SetOut(Out);
+            var info = new PluginInfo { Metadata = new BepInPlugin(ChaosPlugin.GUID, "Chaos Moons", "1.11.0") };
+            Chainloader.PluginInfos[ChaosPlugin.GUID] = info;
+            info.Instance = new GameObject("Chaos Moons").AddComponent<ChaosPlugin>();
+            StandInGame.Boot();
+            return cfg;
+        }
+    }
+}
