@@ -35,7 +35,37 @@ namespace ChaosMoons.Tests
             Chainloader.PluginInfos[ChaosPlugin.GUID] = info;
             info.Instance = new GameObject("Chaos Moons").AddComponent<ChaosPlugin>();
             StandInGame.Boot();
+            ChaosDirector.Rng = new System.Random(7);
+            Bounties.HandleCommand(new[] { "bounty", "abandon" });
             return cfg;
+        }
+
+        /// <summary>What the stand-ins printed since the last call.</summary>
+        internal static string Said()
+        {
+            string s = Out.ToString();
+            Out.GetStringBuilder().Clear();
+            return s;
+        }
+
+        /// <summary>Routes to the moon (made with the given risk), loads it, spawns its scrap and lands.</summary>
+        internal static SelectableLevel Land(string moon, string risk)
+        {
+            var level = moon == null ? StandInGame.Company() : StandInGame.Moon(moon, risk);
+            StartOfRound.Instance.ChangeLevel(level.levelID);
+            StartOfRound.Instance.StartGame();
+            return level;
+        }
+
+        /// <summary>Types the text into the ship terminal and returns what was printed.</summary>
+        internal static string Terminal(string text)
+        {
+            Said();
+            var term = UnityEngine.Object.FindObjectOfType<global::Terminal>();
+            term.screenText.text += "\n>" + text;
+            term.textAdded = text.Length;
+            term.OnSubmit();
+            return Said();
         }
     }
 }
