@@ -5,9 +5,12 @@
  */
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -65,6 +68,24 @@ namespace ChaosMoons.Tests
             term.screenText.text += "\n>" + text;
             term.textAdded = text.Length;
             term.OnSubmit();
+            return Said();
+        }
+
+        /// <summary>Takes bounty 1 at the terminal; returns its enemy type, kill count and reward.</summary>
+        internal static (EnemyType type, int count, int reward) TakeBounty()
+        {
+            var m = Regex.Match(Terminal("bounty take 1"), @"Accepted: (.+) x(\d)\nReward: (\d+)");
+            var type = Resources.FindObjectsOfTypeAll<EnemyType>().First(t => string.Equals(t.enemyName, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase));
+            return (type, int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value));
+        }
+
+        /// <summary>Hands the intercom message for the given clip to this machine; returns what was printed.</summary>
+        internal static string ReceiveIntercom(int clip)
+        {
+            var msg = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
+            msg.WriteValueSafe(clip);
+            Said();
+            NetworkManager.Singleton.CustomMessagingManager.ReceiveNamedMessage("ChaosMoons_Intercom", 0, msg);
             return Said();
         }
     }

@@ -113,10 +113,7 @@ namespace ChaosMoons.Tests
             Assert.True(ChaosDirector.IntercomBursts >= 1);
 
             Unity.Netcode.NetworkManager.Singleton.IsServer = false;
-            var msg = new Unity.Netcode.FastBufferWriter(4, Unity.Collections.Allocator.Temp);
-            msg.WriteValueSafe(1);
-            Unity.Netcode.NetworkManager.Singleton.CustomMessagingManager.ReceiveNamedMessage("ChaosMoons_Intercom", 0, msg);
-            Assert.Contains("[sound] burst_short.wav", Host.Said());
+            Assert.Contains("[sound] burst_short.wav", Host.ReceiveIntercom(1));
         }
 
         [Fact]
@@ -125,10 +122,7 @@ namespace ChaosMoons.Tests
             Host.Load("[General]", "EventChance = 0");
             Host.Land(null, null);
             Host.Terminal("bounty");
-            string taken = Host.Terminal("bounty take 1");
-            string name = System.Text.RegularExpressions.Regex.Match(taken, @"Accepted: (.+) x(\d)").Groups[1].Value;
-            int needed = int.Parse(System.Text.RegularExpressions.Regex.Match(taken, @"Accepted: .+ x(\d)").Groups[1].Value);
-            var type = Resources.FindObjectsOfTypeAll<EnemyType>().First(t => string.Equals(t.enemyName, name, System.StringComparison.OrdinalIgnoreCase));
+            var (type, needed, _) = Host.TakeBounty();
             Host.Land("Vow", "C");
             for (int i = 0; i < needed; i++) RoundManager.Instance.SpawnEnemyGameObject(new Vector3(0, -150, 0), 0, -1, type);
             RoundManager.Instance.SpawnedEnemies[0].KillEnemy();

@@ -197,11 +197,9 @@ namespace ChaosMoons.Tests
         {
             Host.Load("[General]", "NormalDayChance = 0", "[Merciless]", "ChanceOnArtificeAndSPlusPlusMoons = 1");
             Host.Land(null, null);
-            string taken = Host.Terminal("bounty take 1");
-            var m = System.Text.RegularExpressions.Regex.Match(taken, @"Accepted: (.+) x(\d)\nReward: (\d+)");
-            var type = Resources.FindObjectsOfTypeAll<EnemyType>().First(t => string.Equals(t.enemyName, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase));
+            var (type, count, reward) = Host.TakeBounty();
             Host.Land("Titan", "S++");
-            for (int i = 0; i < int.Parse(m.Groups[2].Value); i++)
+            for (int i = 0; i < count; i++)
             {
                 RoundManager.Instance.SpawnEnemyGameObject(new Vector3(0, -150, 0), 0, -1, type);
                 RoundManager.Instance.SpawnedEnemies.Last().KillEnemy();
@@ -210,7 +208,7 @@ namespace ChaosMoons.Tests
             RoundManager.Instance.SpawnEnemyGameObject(new Vector3(0, 0, 0), 0, -1, type);
             RoundManager.Instance.SpawnedEnemies.Last().KillEnemy();
             Host.Land(null, null);
-            int pay = (int)Math.Round(int.Parse(m.Groups[3].Value) * (1 + 0.06 * 6));
+            int pay = (int)Math.Round(reward * (1 + 0.06 * 6));
             Assert.Contains("+" + pay + " credits (includes the Tier 6 hunting bonus)", Host.Terminal("bounty claim"));
         }
 
@@ -231,20 +229,11 @@ namespace ChaosMoons.Tests
         public void IntercomMessageIsPlayedByGuestsOnlyAndWhenEnabled()
         {
             Host.Load();
-            var net = NetworkManager.Singleton;
-            Func<string> receive = () =>
-            {
-                var msg = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
-                msg.WriteValueSafe(0);
-                Host.Said();
-                net.CustomMessagingManager.ReceiveNamedMessage("ChaosMoons_Intercom", 0, msg);
-                return Host.Said();
-            };
-            Assert.DoesNotContain("[sound]", receive());
-            net.IsServer = false;
-            Assert.Contains("[sound] burst_long.wav", receive());
+            Assert.DoesNotContain("[sound]", Host.ReceiveIntercom(0));
+            NetworkManager.Singleton.IsServer = false;
+            Assert.Contains("[sound] burst_long.wav", Host.ReceiveIntercom(0));
             ChaosPlugin.IntercomEnabled.Value = false;
-            Assert.DoesNotContain("[sound]", receive());
+            Assert.DoesNotContain("[sound]", Host.ReceiveIntercom(0));
         }
     }
 }
