@@ -312,10 +312,13 @@ public static class StandInGame
         Simulation.Frame(0f);
     }
 
-    /// <summary>The first count players are alive and controlled, standing in the ship.</summary>
+    /// <summary>The first count players are alive and controlled, standing in the ship; the host and count-1 guests are connected clients.</summary>
     public static void SetPlayers(int count)
     {
         var sor = StartOfRound.Instance;
+        var clients = NetworkManager.Singleton.ConnectedClients;
+        clients.Clear();
+        for (int i = 0; i < Math.Max(1, count); i++) clients.Add((ulong)i);
         while (sor.allPlayerScripts.Length < Math.Max(4, count))
         {
             var p = new GameObject("Player" + sor.allPlayerScripts.Length).AddComponent<PlayerControllerB>();

@@ -102,7 +102,7 @@ namespace ChaosMoons.Tests
         public void IntercomBurstsPlayAtTheSpeakerLureDogsAndReachGuests()
         {
             Host.Load(Always.Concat(new[] { "[Intercom]", "FirstBurstDelaySeconds = 10", "MercilessMinSeconds = 10", "MercilessMaxSeconds = 10" }).ToArray());
-            Unity.Netcode.NetworkManager.Singleton.ConnectedClients.Add(1);
+            StandInGame.SetPlayers(2);
             Host.Land("Titan", "S++");
             Simulation.Advance(40);
             string said = Host.Said();
