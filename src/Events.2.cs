@@ -404,6 +404,7 @@ namespace ChaosMoons
             if (Stop) yield break;
             Flicker();
             yield return new WaitForSeconds(3f);
+            if (Stop) yield break;
             // The blackout comes about 3 s after the warning flicker.
             PowerOff();
             yield return Wait(20f);

@@ -320,7 +320,7 @@ namespace ChaosMoons
           yield return Wait(75);         if (Stop) yield break;
           Flicker();
           // The flicker gives 3 unscaled seconds of warning before the power goes out.
-          yield return new WaitForSeconds(3);
+          yield return new WaitForSeconds(3); if (Stop) yield break;
           PowerOff();
           yield return Wait(20);              if (Stop) yield break;
           In(Spider); }
@@ -390,7 +390,7 @@ namespace ChaosMoons
           yield return Wait(Rand(55, 70)); if (Stop) yield break;
           // A mid-event blackout: flicker, 3 unscaled seconds, then power off, independent of the
           // dark-start roll.
-          Flicker(); yield return new WaitForSeconds(3); PowerOff();
+          Flicker(); yield return new WaitForSeconds(3); if (Stop) yield break; PowerOff();
           yield return Wait(8);                  if (Stop) yield break;
           In(Nutcracker);
           In(Bracken);
@@ -411,7 +411,7 @@ namespace ChaosMoons
           In(CoilHead); yield return Wait(18); if (Stop) yield break;
           In(Nutcracker);
           yield return Wait(Rand(60, 80)); if (Stop) yield break;
-          Flicker(); yield return new WaitForSeconds(3); PowerOff();
+          Flicker(); yield return new WaitForSeconds(3); if (Stop) yield break; PowerOff();
           yield return Wait(10);                  if (Stop) yield break;
           In(CoilHead); In(Bracken); }
 
@@ -425,7 +425,7 @@ namespace ChaosMoons
             // These blackouts come 15 scaled seconds after the wave, with a flicker 3 seconds
             // before the cut.
             if (i == 2 || i == 5) { yield return Wait(15); if (Stop) yield break;
-                                     Flicker(); yield return new WaitForSeconds(3); PowerOff(); } } }
+                                     Flicker(); yield return new WaitForSeconds(3); if (Stop) yield break; PowerOff(); } } }
 
         /// <summary>
         /// The event catalogue that RunEvent draws from. Tier is the first argument, and the last
