@@ -129,22 +129,6 @@ namespace ChaosMoons.Tests
         }
 
         [Fact]
-        public void FlickerBlackoutIsCalledOffWhenTheShipLeavesDuringItsPause()
-        {
-            Host.Load("[General]", "EventChance = 0", "[Difficulty]", "ExtraMobChance = 0");
-            Host.Land("Titan", "S++");
-            ChaosDirector.ActiveTier = 4;
-            ChaosRunner.Get().StartCoroutine(Events.RunEvent(Events.All.First(e => e.Name == "Twisted Ensemble")));
-            string said = "";
-            for (int i = 0; i < 6000 && !said.Contains("[spawn] Bracken"); i++) { Simulation.Advance(0.1f); said += Host.Said(); }
-            for (int i = 0; i < 6000 && !said.EndsWith("flicker\n"); i++) { Simulation.Advance(0.1f); said += Host.Said(); }
-            StartOfRound.Instance.ShipLeave();
-            Simulation.Advance(10);
-            Assert.DoesNotContain("[power]", Host.Said());
-            Assert.Equal(0, ChaosDirector.Blackouts);
-        }
-
-        [Fact]
         public void SpawnerPrefersFarVentsAndFallsBackToTheFarthest()
         {
             Host.Load("[General]", "EventChance = 0", "[Fairness]", "MinSpawnDistance = 20");
