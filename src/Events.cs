@@ -101,14 +101,14 @@ namespace ChaosMoons
             {
                 // Tier 3 gives "***---" and picks colours[2]. A tier outside 1-6 throws here or at
                 // the colour index, and the catch turns that into a logged warning.
-                string stars = new string('*', ev.Tier) + new string('-', 6 - ev.Tier);
+                string stars = new string('*', ev.Tier) + new string('-', ChaosPlugin.MaxTier - ev.Tier);
                 string hint = ChaosPlugin.IndicatorShowsEventName.Value ? " - " + ev.Name : "";
                 string[] colours = { "#9fd6a0", "#e6e68a", "#f0b45a", "#e87a4a", "#e03a3a", "#c726a0" };
-                string word = "Tension: " + stars + hint;
+                string line = "Tension: " + stars + hint;
                 // With the everyone option, the coloured line goes out through server chat.
                 // Otherwise it is a local tip popup showing the plain bar.
                 if (ChaosPlugin.IndicatorForEveryone.Value)
-                    HUDManager.Instance.AddTextToChatOnServer($"<color={colours[ev.Tier - 1]}>{word}</color>", -1);
+                    HUDManager.Instance.AddTextToChatOnServer($"<color={colours[ev.Tier - 1]}>{line}</color>", -1);
                 else
                     HUDManager.Instance.DisplayTip("Tension", stars + hint, false, false, "LC_Tip1");
             }

@@ -162,9 +162,9 @@ namespace ChaosMoons
 
             // PatchAll applies every [HarmonyPatch] class in this assembly, including
             // StartOfRoundStartPatch below.
-            Harmony h = new Harmony(GUID);
-            h.PatchAll();
-            Bounties.TryPatchKill(h);
+            Harmony harmony = new Harmony(GUID);
+            harmony.PatchAll();
+            Bounties.TryPatchKill(harmony);
             Log.LogInfo("Chaos Moons 1.11.0 loaded.");
         }
 
@@ -180,7 +180,7 @@ namespace ChaosMoons
         /// <summary>
         /// Sized six to match TierNames; each slot is null until the loop in Awake fills it.
         /// </summary>
-        internal static ConfigEntry<float>[] RewardPercent = new ConfigEntry<float>[6];
+        internal static ConfigEntry<float>[] RewardPercent = new ConfigEntry<float>[MaxTier];
         /// <summary>
         /// Equals the six entries in each tier array.
         /// </summary>
