@@ -479,12 +479,11 @@ namespace ChaosMoons
             foreach (var list in new[] { level.Enemies, level.OutsideEnemies, level.DaytimeEnemies })
             {
                 if (list == null) continue;
-                var e = System.Linq.Enumerable.FirstOrDefault(list, x => Matches(x.enemyType, keys));
+                var e = list.FirstOrDefault(x => Matches(x.enemyType, keys));
                 if (e != null) { found = e.enemyType; break; }
             }
             if (found == null)
-                found = System.Linq.Enumerable.FirstOrDefault(
-                    Resources.FindObjectsOfTypeAll<EnemyType>(), t => Matches(t, keys));
+                found = Resources.FindObjectsOfTypeAll<EnemyType>().FirstOrDefault(t => Matches(t, keys));
             if (found == null) ChaosPlugin.Log.LogWarning($"Enemy not found for '{aliases}', skipping spawn.");
             Cache[aliases] = found;
             return found;
@@ -495,7 +494,7 @@ namespace ChaosMoons
             // Types without a prefab never match. Keys are matched as substrings of the
             // lower-cased enemy name or asset name, so "dog" matches any name that contains it.
             if (t == null || t.enemyPrefab == null) return false;
-            return System.Linq.Enumerable.Any(keys, k =>
+            return keys.Any(k =>
                 (t.enemyName ?? "").ToLowerInvariant().Contains(k) ||
                 (t.name ?? "").ToLowerInvariant().Contains(k));
         }
@@ -532,27 +531,25 @@ namespace ChaosMoons
             var vents = RoundManager.Instance.allEnemyVents;
             // Both paths need the type and at least one vent, even when a node is given.
             if (type == null || vents == null || vents.Length == 0) return null;
-            Transform at2 = at;
-            if (at2 == null)
+            if (at == null)
             {
                 var players = LivingPlayerPositions();
                 // Pairs each vent that has a floor node with its distance to the nearest living
                 // player; the list keeps vent order.
-                var sorted = System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Where(vents, v => v != null && v.floorNode != null),
-                    v => new { v, d = DistanceToPlayers(players, v.floorNode.position) }).ToList();
-                if (sorted.Count == 0) return null;
+                var scored = vents.Where(v => v != null && v.floorNode != null)
+                    .Select(v => new { v, d = DistanceToPlayers(players, v.floorNode.position) }).ToList();
+                if (scored.Count == 0) return null;
                 // Picks at random among vents at least MinSpawnDistance away, or else the farthest
                 // one. With a minimum of 30 and vents at 10, 25 and 28, the vent at 28 is used.
-                var far = sorted.Where(s2 => s2.d >= ChaosPlugin.MinSpawnDistance.Value).ToList();
-                at2 = far.Count > 0 ? far[ChaosDirector.Rng.Next(far.Count)].v.floorNode
-                                    : sorted.OrderByDescending(s2 => s2.d).First().v.floorNode;
+                var far = scored.Where(s => s.d >= ChaosPlugin.MinSpawnDistance.Value).ToList();
+                at = far.Count > 0 ? far[ChaosDirector.Rng.Next(far.Count)].v.floorNode
+                                   : scored.OrderByDescending(s => s.d).First().v.floorNode;
             }
             // Spawns at the node's position facing its yaw, and returns the node so In can place a
             // companion there.
-            RoundManager.Instance.SpawnEnemyGameObject(at2.position, at2.eulerAngles.y, -1, type);
+            RoundManager.Instance.SpawnEnemyGameObject(at.position, at.eulerAngles.y, -1, type);
             ChaosDirector.MobsSpawned++;
-            return at2;
+            return at;
         }
 
         /// <summary>Spawns near a random outside AI node, preferring nodes away from players.</summary>
