@@ -62,8 +62,7 @@ namespace ChaosMoons
                     using (MemoryStream ms = new MemoryStream())
                     {
                         s.CopyTo(ms);
-                        int ch, rate;
-                        float[] data = DecodeWav(ms.ToArray(), out ch, out rate);
+                        float[] data = DecodeWav(ms.ToArray(), out int ch, out int rate);
                         if (data == null || data.Length == 0) continue;
                         string shortName = name.Substring(ResourcePrefix.Length);
                         // The length is in frames: 88200 interleaved stereo samples give 44100
@@ -89,15 +88,15 @@ namespace ChaosMoons
             while (pos + 8 <= b.Length)
             {
                 string tag = System.Text.Encoding.ASCII.GetString(b, pos, 4);
-                int size = System.BitConverter.ToInt32(b, pos + 4);
+                int size = BitConverter.ToInt32(b, pos + 4);
                 int data = pos + 8;
                 if (tag == "fmt ")
                 {
                     // Within the fmt chunk, channels sit at offset 2, the sample rate at 4 and
                     // bits per sample at 14; the format code at offset 0 is not read.
-                    channels = System.BitConverter.ToInt16(b, data + 2);
-                    rate = System.BitConverter.ToInt32(b, data + 4);
-                    bits = System.BitConverter.ToInt16(b, data + 14);
+                    channels = BitConverter.ToInt16(b, data + 2);
+                    rate = BitConverter.ToInt32(b, data + 4);
+                    bits = BitConverter.ToInt16(b, data + 14);
                 }
                 else if (tag == "data")
                 {
@@ -106,7 +105,7 @@ namespace ChaosMoons
                     int samples = size / 2;
                     float[] f = new float[samples];
                     for (int i = 0; i < samples; i++)
-                        f[i] = System.BitConverter.ToInt16(b, data + i * 2) / 32768f;
+                        f[i] = BitConverter.ToInt16(b, data + i * 2) / 32768f;
                     return f;
                 }
                 // Chunks are padded to an even length: a 7-byte chunk whose data starts at 20 puts
@@ -137,7 +136,7 @@ namespace ChaosMoons
                 }
                 foreach (AudioSource src in UnityEngine.Object.FindObjectsOfType<AudioSource>())
                 {
-                    if (src == null || src.gameObject.name.IndexOf("speaker", System.StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    if (src == null || src.gameObject.name.IndexOf("speaker", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     _mixer = src.outputAudioMixerGroup;
                     return src.transform.position;
                 }
@@ -227,8 +226,7 @@ namespace ChaosMoons
                 // Removing the old handler first means repeated StartOfRound.Start calls leave one
                 // handler for the name.
                 nm.CustomMessagingManager.UnregisterNamedMessageHandler(MessageName);
-                nm.CustomMessagingManager.RegisterNamedMessageHandler(MessageName,
-                    (CustomMessagingManager.HandleNamedMessageDelegate)OnMessage);
+                nm.CustomMessagingManager.RegisterNamedMessageHandler(MessageName, OnMessage);
             }
             catch (Exception e) { ChaosPlugin.Log.LogWarning("Intercom handler registration failed: " + e.Message); }
         }
