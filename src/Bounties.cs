@@ -39,7 +39,7 @@ namespace ChaosMoons
         /// Progress clamps Done to Needed, so a job reads, for example, "Thumper 2/2" with progress
         /// and "Thumper x2" without.
         /// </summary>
-        public string Describe(bool withProgress) { return string.Join(", ", Targets.Select(t => withProgress ? string.Format("{0} {1}/{2}", t.Name, System.Math.Min(t.Done, t.Needed), t.Needed) : string.Format("{0} x{1}", t.Name, t.Needed))); }
+        public string Describe(bool withProgress) { return string.Join(", ", Targets.Select(t => withProgress ? string.Format("{0} {1}/{2}", t.Name, Math.Min(t.Done, t.Needed), t.Needed) : string.Format("{0} x{1}", t.Name, t.Needed))); }
     }
 
     internal static class Bounties
@@ -124,7 +124,7 @@ namespace ChaosMoons
             {
                 if (t.Done >= t.Needed || !Matches(enemy.enemyType, t.Alias)) continue;
                 t.Done++;
-                _active.BestTier = System.Math.Max(_active.BestTier, ChaosDirector.ActiveTier);
+                _active.BestTier = Math.Max(_active.BestTier, ChaosDirector.ActiveTier);
                 Announce(_active.Complete ? "Bounty complete! Head back to the Company and type 'bounty claim'." : string.Format("Bounty: {0} {1}/{2}", t.Name, t.Done, t.Needed));
                 return;
             }
@@ -133,11 +133,11 @@ namespace ChaosMoons
         private static bool Matches(EnemyType type, string alias)
         {
             if (type == null) return false;
-            string n = (type.enemyName ?? "").ToLowerInvariant();
-            string o = (type.name ?? "").ToLowerInvariant();
+            string display = (type.enemyName ?? "").ToLowerInvariant();
+            string asset = (type.name ?? "").ToLowerInvariant();
             // Each '|'-separated alias key is matched as a substring of the lowercased display
             // name or asset name, so "crawler|thumper" matches any name containing either word.
-            return alias.Split('|').Any(k => n.Contains(k) || o.Contains(k));
+            return alias.Split('|').Any(k => display.Contains(k) || asset.Contains(k));
         }
 
         private static void Announce(string text)
@@ -148,7 +148,7 @@ namespace ChaosMoons
 
         // ---- board generation ----
 
-        private static readonly System.ValueTuple<string, string, int>[] Pool = new[]
+        private static readonly (string Alias, string Name, int Worth)[] Pool = new[]
         {
             ("hoarder|hoarding", "Hoarding Bug", 15), ("centipede|snare", "Snare Flea", 20), ("puffer|spore", "Spore Lizard", 20),
             ("blob|hygrodere", "Hygrodere", 30), ("sandspider|bunker", "Bunker Spider", 55), ("crawler|thumper", "Thumper", 70),
@@ -165,7 +165,7 @@ namespace ChaosMoons
         /// Rounds to the nearest multiple of step and never goes below step: RoundTo(48, 5) gives
         /// 50 and RoundTo(2, 5) gives 5.
         /// </summary>
-        private static int RoundTo(float v, int step) { return System.Math.Max(step, (int)System.Math.Round(v / step) * step); }
+        private static int RoundTo(float v, int step) { return Math.Max(step, (int)Math.Round(v / step) * step); }
 
         // Board is built lazily once per trip from the shared chaos RNG.
         private static int _boardTrip = -1;
@@ -181,12 +181,12 @@ namespace ChaosMoons
                 var e = Pool[R.Next(Pool.Length)];
                 // Pool entries worth 70 or more need 1 or 2 kills, cheaper ones 2 to 4, because
                 // the upper bound of Next is exclusive.
-                int n = e.Item3 >= 70 ? R.Next(1, 3) : R.Next(2, 5);
+                int n = e.Worth >= 70 ? R.Next(1, 3) : R.Next(2, 5);
                 var b = new Bounty { Bundle = false };
-                b.Targets.Add(new BountyTarget { Alias = e.Item1, Name = e.Item2, Needed = n });
+                b.Targets.Add(new BountyTarget { Alias = e.Alias, Name = e.Name, Needed = n });
                 // Example: Spore Lizard at 20 each, 3 kills, factor 0.8 and multiplier 1 gives 48,
                 // which rounds to 50.
-                b.Reward = RoundTo(n * e.Item3 * Rand(0.7f, 0.9f) * m, 5);
+                b.Reward = RoundTo(n * e.Worth * Rand(0.7f, 0.9f) * m, 5);
                 _board.Add(b);
             }
             for (int i = 0; i < ChaosPlugin.BountyBundleCount.Value; i++)
@@ -197,13 +197,13 @@ namespace ChaosMoons
                 // enemy types.
                 foreach (var e in Pool.OrderBy(_ => R.Next()).Take(R.Next(3, 5)))
                 {
-                    int n = e.Item3 >= 70 ? R.Next(1, 3) : R.Next(1, 4);
-                    b.Targets.Add(new BountyTarget { Alias = e.Item1, Name = e.Item2, Needed = n });
-                    raw += n * e.Item3;
+                    int n = e.Worth >= 70 ? R.Next(1, 3) : R.Next(1, 4);
+                    b.Targets.Add(new BountyTarget { Alias = e.Alias, Name = e.Name, Needed = n });
+                    raw += n * e.Worth;
                 }
                 // The floor of 200 applies before the multiplier. Example: raw 2×15 + 20 + 90 =
                 // 140, times 1.6 is 224, which rounds to 220.
-                b.Reward = RoundTo(System.Math.Max(raw * Rand(1.5f, 1.8f), 200f) * m, 10);
+                b.Reward = RoundTo(Math.Max(raw * Rand(1.5f, 1.8f), 200f) * m, 10);
                 _board.Add(b);
             }
             return _board;
@@ -301,7 +301,7 @@ namespace ChaosMoons
             if (!_active.Complete) return "\n\"Not done yet.\"\n" + _active.Describe(true) + "\n\n";
             string n = Needs(); if (n != null) return "\n" + n;
             // Example: Reward 220, a bonus of 0.1 per tier and BestTier 3 give 220 × 1.3 = 286.
-            int pay = (int)System.Math.Round(_active.Reward * (1d + ChaosPlugin.BountyTierBonus.Value * _active.BestTier));
+            int pay = (int)Math.Round(_active.Reward * (1d + ChaosPlugin.BountyTierBonus.Value * _active.BestTier));
             // On failure the job stays active, so the claim can be retried.
             if (!AddCredits(pay)) return "\n\"Something's wrong with the till. Try again.\"\n\n";
             int tier = _active.BestTier;
