@@ -48,9 +48,7 @@ namespace ChaosMoons
                 {
                     object inst = FindInstance(type);
                     if (inst == null) continue;
-                    int level;
-                    string member;
-                    if (TryReadLevel(type, inst, out level, out member))
+                    if (TryReadLevel(type, inst, out int level, out string member))
                     {
                         Log(string.Format("Midas Touch level {0} read from {1}.{2}", level, type.FullName, member));
                         // Negative readings are clamped to 0.
