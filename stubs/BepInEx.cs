@@ -197,7 +197,7 @@ namespace BepInEx.Configuration
             if (_read.TryGetValue(section + "\n" + key, out string text))
             {
                 try { entry.Value = (T)Read(text, typeof(T)); }
-                catch (FormatException) { Console.WriteLine("[Warning:BepInEx] Config value '{0}' of {1}.{2} is not a {3}; the default is used.", text, section, key, typeof(T).Name); }
+                catch (Exception e) when (e is FormatException or OverflowException) { Console.WriteLine("[Warning:BepInEx] Config value '{0}' of {1}.{2} is not a {3}; the default is used.", text, section, key, typeof(T).Name); }
             }
             _loading = false;
             Save();
